@@ -38,7 +38,7 @@ namespace Launcher
         [JsonPropertyName("arquivos")]
         public Dictionary <string,string> Arquivos { get; set; } = new();
     }
-    internal readonly record struct LoginProgress(string Texto, 
+    internal readonly record struct DownloadProgress(string Texto, 
         double Fracao,
         long Baixados,
         long Total,

@@ -50,7 +50,7 @@ internal static class Program
 
             Bootstrapper.Initialize();
             var opt = LaunchOptions.Parse(argv);
-            Log.LogInfo($"DravoLin {AppPaths.VersaoTexto} iniciado: url={opt.Url}, padrao={opt.DefaultUrlWithSuffix ?? "-"}, pasta={opt.Folder ?? "-"}, os={Environment.OSVersion}");
+            Log.LogInfo($"DravoLin {AppPaths.VersaoTexto} iniciado: url={opt.Url}, padrao={opt.FallbackUrl ?? "-"}, pasta={opt.Folder ?? "-"}, os={Environment.OSVersion}");
 
             var runner = new MainFormContext(opt);
             // AutoReset means each Set wakes the loop once. The first exception from RefocusWindow
@@ -66,12 +66,12 @@ internal static class Program
     /// <summary>ApplicationContext que mantém o app vivo enquanto a janela principal estiver aberta.</summary>
     private sealed class MainFormContext : ApplicationContext
     {
-        private readonly MainWindow app;
+        private readonly UpdateSplashForm app;
         private DesktopShell.MainForm? seguro;
 
         public MainFormContext(LaunchOptions opt)
         {
-            app = new MainWindow(opt);
+            app = new UpdateSplashForm(opt);
             app.Concluida += Inicializacao;
             // Closing the launcher window ends the app only if no DesktopShell form has taken
             // over.
@@ -91,7 +91,7 @@ internal static class Program
             }
 
             if (!app.IsDisposed)
-                app.BeginInvoke(new Action(app.ShowAndActivate));
+                app.BeginInvoke(new Action(app.RestoreAndActivate));
         }
 
         protected override void OnMainFormClosed(object? sender, EventArgs e)

@@ -46,7 +46,7 @@ internal sealed class SessionManager
     public int Abertas => Lista.Count;
 
     /// <summary>Abre uma sessão para a conta no servidor. Se a conta já tem uma aberta, devolve ela.</summary>
-    public GameSession OpenSession(Account account, Server server)
+    public GameSession OpenSession(Account account, Area server)
     {
         var session = FindByAccount(account.Id);
         if (session != null)
@@ -104,7 +104,7 @@ internal sealed class SessionManager
             // sign-in.
             if (alert != null)
             {
-                a.ForbiddenProcess? found = IntegrityChecker.Achado;
+                Evidencia.ForbiddenProcess? found = IntegrityChecker.Achado;
 
                 if (found != null)
                 {
@@ -210,7 +210,7 @@ internal sealed class SessionManager
             process.Start();
             // Confinement runs right after start; if it throws, Processo is still unset and the
             // catch marks the session as failed.
-            a.A(process.Id, 0);
+            Evidencia.A(process.Id, 0);
             ProcessJob.ConfineProcess(process);
 
             session.Processo = process;
@@ -592,7 +592,7 @@ internal sealed class SessionManager
             string className = NativeMethods.GetWindowClassText(window);
             // A top-level window of the first class is handed to the host, and the search goes on;
             // the window of the second class marks the game as playing and ends it.
-            if (className == StringTable.Dh() && NativeMethods.GetParent(window) == 0)
+            if (className == StringTable.Dh() && NativeMethods.GetParent(window) == IntPtr.Zero)
             {
                 session.Host?.a(window);
             }
@@ -600,7 +600,7 @@ internal sealed class SessionManager
             {
                 session.Janela = window;
                 session.Rodou = true;
-                a.A(processId, window);
+                Evidencia.A(processId, window);
                 session.Host.A(window);
                 session.Estado = EstadoSessao.Jogando;
                 session.Mensagem = null;
@@ -638,7 +638,7 @@ internal sealed class SessionManager
 
         try
         {
-            a.A(process.Id);
+            Evidencia.A(process.Id);
         }
         catch
         {
@@ -760,7 +760,7 @@ internal sealed class SessionManager
             // Eight seconds later the process is killed if it is still running.
             if (session.Janela != 0 && NativeMethods.IsWindow(session.Janela))
             {
-                NativeMethods.PostMessage(session.Janela, 16, 0, 0);
+                NativeMethods.PostMessage(session.Janela, 16, IntPtr.Zero, IntPtr.Zero);
             }
             else
             {
