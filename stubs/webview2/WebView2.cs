@@ -178,6 +178,8 @@ namespace Microsoft.Web.WebView2.Core
                 alvo = Vivas.LastOrDefault(v => v.controle.FindForm()?.Visible == true) ?? Vivas.LastOrDefault();
             }
             if (alvo == null || !alvo.controle.IsHandleCreated) return;
+            // Raised from the window's own message loop, as the browser does: the caller's context does not flow.
+            using var semFluxo = ExecutionContext.SuppressFlow();
             alvo.controle.BeginInvoke(new Action(() =>
                 alvo.WebMessageReceived?.Invoke(alvo, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = linha })));
         }

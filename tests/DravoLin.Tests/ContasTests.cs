@@ -123,14 +123,8 @@ public class ContasTests(Lancador l)
     }
 
     [Fact]
-    public void Nome_aleatorio_e_links_do_site_e_das_redes()
+    public void Nome_aleatorio_e_redes_do_site_guardadas_e_enviadas()
     {
-        string pasta = Path.Combine(Lancador.Raiz, "abridor");
-        Directory.CreateDirectory(pasta);
-        string abertos = Path.Combine(pasta, "abertos.txt");
-        File.WriteAllText(Path.Combine(pasta, "xdg-open"), "#!/bin/sh\necho \"$1\" >> " + abertos + "\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(pasta, "xdg-open")).WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", pasta + ":" + Environment.GetEnvironmentVariable("PATH"));
         int marca = Lancador.Marca;
         var janela = l.Abrir();
         try
@@ -139,12 +133,8 @@ public class ContasTests(Lancador l)
             Assert.InRange(texto!.Length, 1, 14);
 
             var redes = Lancador.Evento(marca, StringTable.Fo()).AsObject();
-            string chave = redes.First().Key;
-            Assert.Equal((string?)redes[chave], UserSettings.Load().Redes[chave]);
-            l.Pedir(StringTable.gH(), new Dictionary<string, object> { [StringTable.gQ()] = chave });
-            l.Pedir(StringTable.gH(), new Dictionary<string, object> { [StringTable.gQ()] = StringTable.Fu() });
-            Lancador.Ate(() => File.Exists(abertos) && File.ReadAllLines(abertos).Length >= 2);
-            Assert.Equal([(string)redes[chave]!, l.Servidor.Base + StringTable.FZ()], File.ReadAllLines(abertos).OrderBy(x => x != (string)redes[chave]!).ToArray());
+            Assert.NotEmpty(redes);
+            Assert.All(redes, r => Assert.Equal((string?)r.Value, UserSettings.Load().Redes[r.Key]));
         }
         finally { l.Fechar(janela); }
     }

@@ -17,7 +17,7 @@ public sealed class Lancador : IDisposable
 {
     public static readonly string Raiz = Path.Combine(Path.GetTempPath(), "dravolin-testes-" + Guid.NewGuid().ToString("N"));
     private static readonly Saida saida = new();
-    private readonly Control controle = new();
+    private Control controle = null!;
     private int proximoId;
 
     static Lancador()
@@ -37,7 +37,8 @@ public sealed class Lancador : IDisposable
         Servidor = new ServidorFalso(porta, Path.Combine(pasta, "contas.json"), Path.Combine(pasta, "dd1.exe"));
         Servidor.Start();
         var pronto = new ManualResetEventSlim();
-        new Thread(() => { _ = controle.Handle; pronto.Set(); Application.Run(); }) { IsBackground = true }.Start();
+        // Every control, the Windows Forms context's own included, is made on the window thread.
+        new Thread(() => { controle = new Control(); _ = controle.Handle; pronto.Set(); Application.Run(); }) { IsBackground = true }.Start();
         pronto.Wait();
     }
 
@@ -45,9 +46,14 @@ public sealed class Lancador : IDisposable
 
     public string[] Argumentos => ["bk1=" + Servidor.Base, "bm3=" + Servidor.Base + "dados/"];
 
-    public T NaUi<T>(Func<T> f) => (T)controle.Invoke(f);
+    /// <summary>Runs on the window thread with its own context, as its message loop would.</summary>
+    public T NaUi<T>(Func<T> f)
+    {
+        using var semFluxo = ExecutionContext.SuppressFlow();
+        return (T)controle.Invoke(f);
+    }
 
-    public void NaUi(Action f) => controle.Invoke(f);
+    public void NaUi(Action f) => NaUi(() => { f(); return 0; });
 
     /// <summary>The main window as the splash builds it, its data fetched, shown, and the page ready.</summary>
     internal MainForm Abrir(params string[] extras)

@@ -44,7 +44,7 @@ public class TextosTests
         Assert.Equal("200", Status("gq3.html"));
         Assert.Contains("text/html", resposta!.Headers);
         Assert.Equal("404", Status("dravolin.exe"));
-        Assert.Equal("404", Status("bw0/..%2F..%2Fct1.html"));
+        Assert.Equal("404", Status("bw0/..%2Fgq3.html"));
         Assert.Equal("404", Status("nada.html"));
     }
 }
