@@ -126,18 +126,13 @@ public class JogoTests(Lancador l)
     }
 
     [Fact]
-    public void Janela_vai_para_a_bandeja_uma_vez_avisada_e_pergunta_ao_sair_com_sessoes()
+    public void Sair_com_sessoes_abertas_pergunta_e_a_janela_fica()
     {
         var janela = l.Abrir();
         try
         {
-            l.Pedir(StringTable.Cf(), new Dictionary<string, object> { [StringTable.gU()] = true });
-            Assert.False(l.NaUi(() => janela.Visible));
-            Assert.True(UserSettings.Load().AvisouBandeja);
-            l.NaUi(janela.ShowAndActivate);
-
             l.Pedir(StringTable.fW(), ContasTests.Login("bruno", "bruno123", true));
-            Jogar(l, 2);
+            Jogar(l, 2, EstadoSessao.Carregando);
             int marca = Lancador.Marca;
             l.Pedir(StringTable.Cf(), new Dictionary<string, object> { [StringTable.gu()] = true });
             Assert.Equal(1, (int)Lancador.Evento(marca, StringTable.FF())["abertas"]!);

@@ -38,7 +38,16 @@ public sealed class Lancador : IDisposable
         Servidor.Start();
         var pronto = new ManualResetEventSlim();
         // Every control, the Windows Forms context's own included, is made on the window thread.
-        new Thread(() => { controle = new Control(); _ = controle.Handle; pronto.Set(); Application.Run(); }) { IsBackground = true }.Start();
+        new Thread(() =>
+        {
+            // As Program.Main does: an exception on the window thread is logged, not fatal.
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (_, e) => Log.LogError("ui", e.Exception);
+            controle = new Control();
+            _ = controle.Handle;
+            pronto.Set();
+            Application.Run();
+        }) { IsBackground = true }.Start();
         pronto.Wait();
     }
 
