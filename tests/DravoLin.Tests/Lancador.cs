@@ -67,6 +67,8 @@ public sealed class Lancador : IDisposable
     /// <summary>The main window as the splash builds it, its data fetched, shown, and the page ready.</summary>
     internal MainForm Abrir(params string[] extras)
     {
+        // A game left by an earlier test would make the next start from its folder a helper run.
+        System.Diagnostics.Process.Start("pkill", "-f dd1.exe").WaitForExit();
         var opcoes = LaunchOptions.Parse([.. Argumentos, .. extras]);
         var info = new AppInfo(opcoes.FlagThree ? null : opcoes.FallbackUrl, opcoes.Folder);
         info.A(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
