@@ -89,6 +89,9 @@ public sealed class Lancador : IDisposable
     internal void Fechar(MainForm janela) => NaUi(() =>
     {
         Sessoes(janela).CloseAll();
+        // In the program closing this window ends the process; here its timers must stop with it.
+        foreach (var nome in new[] { "timerAtraso", "timerAreas", "timerVigia" })
+            (typeof(MainForm).GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela) as System.Windows.Forms.Timer)?.Stop();
         janela.Dispose();
     });
 
