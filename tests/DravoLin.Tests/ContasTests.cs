@@ -35,6 +35,27 @@ public class ContasTests(Lancador l)
     }
 
     [Fact]
+    public void Senha_lembrada_que_o_servidor_recusa_e_esquecida()
+    {
+        var janela = l.Abrir();
+        try
+        {
+            var certa = l.Pedir(StringTable.fW(), Login("caio", "caio123", true));
+            var conta = Contas(janela).FindById((string)certa["resultado"]!["conta"]!["id"]!)!;
+            Assert.Equal("caio123", conta.Senha);
+            conta.Senha = "trocada";
+            conta.TokenExpira = 0;
+            int marca = Lancador.Marca;
+            var r = l.Pedir(StringTable.gd(), new Dictionary<string, object> { [StringTable.gm()] = "Caio" });
+            Assert.Equal(StringTable.gO(), (string?)r["erro"]);
+            Assert.Null(conta.Senha);
+            // The sign-in's own account details may come first; the refusal sends the account again.
+            Lancador.Evento(marca, StringTable.Gl(), d => (string?)d!["id"] == conta.Id && !(bool)d["podeEntrarSozinha"]!);
+        }
+        finally { l.Fechar(janela); }
+    }
+
+    [Fact]
     public void Escolher_e_remover_conta_ativa_passa_para_a_mais_recente()
     {
         var janela = l.Abrir();

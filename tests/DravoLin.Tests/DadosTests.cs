@@ -83,4 +83,31 @@ public class DadosTests(Lancador l)
         }
     }
 
+    [Fact]
+    public void Programa_proibido_bloqueia_o_jogo_e_o_vigia_encerra_as_sessoes()
+    {
+        var janela = l.Abrir();
+        Process? proibido = null;
+        try
+        {
+            l.Pedir(StringTable.fW(), ContasTests.Login("caio", "caio123", true));
+            var sessao = JogoTests.Jogar(l, 1);
+            int marca = Lancador.Marca;
+            proibido = Proibido();
+            var alerta = Lancador.Evento(marca, StringTable.gW(), null, 40);
+            Assert.Equal((StringTable.Cx(), 15), ((string?)alerta["programa"], (int)alerta["segundos"]!));
+            var recusa = l.Pedir(StringTable.gE(), new Dictionary<string, object> { [StringTable.du()] = 1 });
+            Assert.Equal(StringTable.Gu(), (string?)recusa["tipoErro"]);
+            Assert.True((bool)Lancador.Evento(marca, StringTable.gW(), d => d!["encerradas"] != null, 40)["encerradas"]!);
+            Lancador.Ate(() => !Lancador.Sessoes(janela).Lista.Contains(sessao), 15);
+            Assert.Contains(l.Servidor.Eventos, e => e.Contains("C9D0E1F2") && e.Contains(StringTable.Cx()));
+        }
+        finally
+        {
+            proibido?.Kill();
+            proibido?.WaitForExit();
+            IntegrityChecker.ScanProcesses();
+            l.Fechar(janela);
+        }
+    }
 }

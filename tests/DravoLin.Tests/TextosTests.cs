@@ -6,7 +6,8 @@ using Microsoft.Web.WebView2.WinForms;
 namespace DravoLin.Tests;
 
 /// <summary>The string tokens as the first commit's own code reads them.</summary>
-public class TextosTests
+[Collection("lancador")]
+public class TextosTests(Lancador l)
 {
     [Fact]
     public void Opcoes_leem_endereco_chaves_sem_caixa_e_nivel_fora_da_faixa()
@@ -31,8 +32,8 @@ public class TextosTests
     [Fact]
     public void Pagina_servida_so_para_tipos_permitidos_e_sem_subir_pasta()
     {
-        var web = new WebView2();
-        web.EnsureCoreWebView2Async(null).Wait();
+        // Controls are made on the window thread: Mono's Windows Forms context posts to the first one's thread.
+        var web = l.NaUi(() => { var w = new WebView2(); w.EnsureCoreWebView2Async(null).Wait(); return w; });
         var core = web.CoreWebView2!;
         var ambiente = CoreWebView2Environment.CreateAsync(null, null, null).Result;
         EmbeddedAssetLoader.RegisterResourceHandler(core, ambiente);
