@@ -126,13 +126,20 @@ public class JogoTests(Lancador l)
     }
 
     [Fact]
-    public void Sair_com_sessoes_abertas_pergunta_e_a_janela_fica()
+    public void Bandeja_esconde_e_guarda_o_aviso_abre_pelo_menu_e_sair_com_sessoes_pergunta()
     {
         var janela = l.Abrir();
         try
         {
             l.Pedir(StringTable.fW(), ContasTests.Login("bruno", "bruno123", true));
             Jogar(l, 2, EstadoSessao.Carregando);
+            l.Pedir(StringTable.Cf(), new Dictionary<string, object> { [StringTable.gU()] = true });
+            Assert.False(l.NaUi(() => janela.Visible));
+            Assert.True(UserSettings.Load().AvisouBandeja);
+            var bandeja = (NotifyIcon)typeof(MainForm).GetField("bandeja", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
+            l.NaUi(() => bandeja.ContextMenuStrip.Items[0].PerformClick());
+            Assert.True(l.NaUi(() => janela.Visible));
+
             int marca = Lancador.Marca;
             l.Pedir(StringTable.Cf(), new Dictionary<string, object> { [StringTable.gu()] = true });
             Assert.Equal(1, (int)Lancador.Evento(marca, StringTable.FF())["abertas"]!);
