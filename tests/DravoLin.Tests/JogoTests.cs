@@ -23,7 +23,7 @@ public class JogoTests(Lancador l)
     }
 
     [Fact]
-    public void Jogar_abre_a_aba_embute_a_janela_e_fechar_remove_aba_e_chave()
+    public void Jogar_abre_a_aba_embute_a_janela_troca_reconecta_e_fechar_remove_aba_e_chave()
     {
         var janela = l.Abrir();
         try
@@ -40,6 +40,19 @@ public class JogoTests(Lancador l)
 
             var imagem = l.Pedir(StringTable.gb(), new Dictionary<string, object> { [StringTable.gq()] = true, [StringTable.gR()] = true })["resultado"]!;
             Assert.StartsWith(StringTable.Fm(), (string?)imagem["imagem"]);
+
+            marca = Lancador.Marca;
+            l.Pedir(StringTable.gF(), new Dictionary<string, object> { [StringTable.Gq()] = StringTable.eI() });
+            Assert.Equal(StringTable.eI(), (string?)Lancador.Evento(marca, StringTable.Bi())["abaAtiva"]);
+            Assert.False(l.NaUi(() => sessao.Host.Visible));
+            l.Pedir(StringTable.gF(), new Dictionary<string, object> { [StringTable.Gq()] = sessao.SessionId });
+            Assert.True(l.NaUi(() => sessao.Host.Visible));
+
+            // Reconnect ends the game and starts it again from the same copy, in the same tab.
+            var (processo, pasta) = (sessao.Processo!.Id, sessao.Pasta);
+            l.Pedir(StringTable.gf(), new Dictionary<string, object> { [StringTable.Gq()] = sessao.SessionId });
+            Lancador.Ate(() => sessao.Estado == EstadoSessao.Jogando && sessao.Processo?.Id != processo);
+            Assert.Equal(pasta, sessao.Pasta);
 
             marca = Lancador.Marca;
             l.Pedir(StringTable.gc(), new Dictionary<string, object> { [StringTable.Gq()] = sessao.SessionId });
