@@ -9,7 +9,7 @@ namespace DravoLin.Tests;
 public class ContasTests(Lancador l)
 {
     internal static AccountStore Contas(MainForm janela)
-        => (AccountStore)typeof(MainForm).GetField("contas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
+        => Lancador.Campo<AccountStore>(janela, "contas");
 
     internal static object Login(string login, string senha, bool lembrar)
         => new Dictionary<string, object> { [StringTable.gh()] = login, [StringTable.gI()] = senha, [StringTable.gi()] = lembrar };

@@ -118,7 +118,7 @@ public class JogoTests(Lancador l)
             Assert.Equal([30], config["tabelas"]!.AsArray().Select(t => (int)t!));
             Lancador.Ate(() => File.Exists(opcoes) && File.ReadAllText(opcoes).Contains(StringTable.Fs() + "alocado " + StringTable.FT() + "60"), 15);
             Assert.Equal(("alocado", 60), (UserSettings.Load().Qualidade, UserSettings.Load().Fps));
-            var regua = (System.Windows.Forms.Form)typeof(MainForm).GetField("regua", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
+            var regua = Lancador.Campo<System.Windows.Forms.Form>(janela, "regua");
             Lancador.Ate(() => l.NaUi(() => regua.Visible), 10);
 
             Assert.Equal(StringTable.GU(), (string?)l.Pedir(StringTable.Gz(), new Dictionary<string, object> { [StringTable.Cc()] = StringTable.GT() })["erro"]);
@@ -149,7 +149,7 @@ public class JogoTests(Lancador l)
             l.Pedir(StringTable.Cf(), new Dictionary<string, object> { [StringTable.gU()] = true });
             Assert.False(l.NaUi(() => janela.Visible));
             Assert.True(UserSettings.Load().AvisouBandeja);
-            var bandeja = (NotifyIcon)typeof(MainForm).GetField("bandeja", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
+            var bandeja = Lancador.Campo<NotifyIcon>(janela, "bandeja");
             l.NaUi(() => bandeja.ContextMenuStrip.Items[0].PerformClick());
             Assert.True(l.NaUi(() => janela.Visible));
 

@@ -91,12 +91,15 @@ public sealed class Lancador : IDisposable
         Sessoes(janela).CloseAll();
         // In the program closing this window ends the process; here its timers must stop with it.
         foreach (var nome in new[] { "timerAtraso", "timerAreas", "timerVigia" })
-            (typeof(MainForm).GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela) as System.Windows.Forms.Timer)?.Stop();
+            Campo<System.Windows.Forms.Timer?>(janela, nome)?.Stop();
         janela.Dispose();
     });
 
-    internal static SessionManager Sessoes(MainForm janela)
-        => (SessionManager)typeof(MainForm).GetField("sessoes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
+    internal static SessionManager Sessoes(MainForm janela) => Campo<SessionManager>(janela, "sessoes");
+
+    /// <summary>A private field of the main window, read as its tests need it.</summary>
+    internal static T Campo<T>(MainForm janela, string nome)
+        => (T)typeof(MainForm).GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(janela)!;
 
     /// <summary>Sends a page message and returns the reply with its id.</summary>
     public JsonNode Pedir(string comando, object? dados = null, int segundos = 30)
