@@ -130,8 +130,11 @@ namespace Microsoft.Web.WebView2.Core
             lock (Trava)
             {
                 Vivas.Add(this);
-                leitor ??= new Thread(LerEntrada) { IsBackground = true, Name = "WebView2-entrada" };
-                if (!leitor.IsAlive && leitor.ThreadState.HasFlag(ThreadState.Unstarted)) leitor.Start();
+                if (leitor == null)
+                {
+                    leitor = new Thread(LerEntrada) { IsBackground = true, Name = "WebView2-entrada" };
+                    leitor.Start();
+                }
             }
         }
 
