@@ -17,6 +17,15 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
+        // A press on the page belongs to the browser's own process on Windows, so the launcher
+        // holds no pointer grab from it; Mono's window gives its grab back at once.
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            Capture = true;
+            Capture = false;
+        }
+
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? ambiente)
         {
             CoreWebView2 ??= new CoreWebView2(this);

@@ -1,6 +1,8 @@
 /* A plain stand-in for the Win32 calls (user32, kernel32, dwmapi) the launcher makes, on X11.
  * Built off Windows as libwin32stub.so and mapped by Mono's dllmap. A window handle (HWND) is an
  * X window id. The window functions do the real work through Xlib on one Display of their own.
+ * Under a window manager each top-level window sits in the manager's frame: the top-level window
+ * is then the client window inside it (the one with WM_STATE), as it is the root's child without.
  * Job objects, DWM, PrintWindow and icon extraction have nothing under them on X11: they answer
  * plainly (a handle, success, nothing drawn, no icons). */
 #include <X11/Xlib.h>
@@ -50,6 +52,41 @@ static Window parent_of(Display *d, Window w)
     return p;
 }
 
+static int managed(Display *d, Window w)
+{
+    Atom type = None; int fmt; unsigned long n, left; unsigned char *v = NULL;
+    XGetWindowProperty(d, w, XInternAtom(d, "WM_STATE", False), 0, 0, False, AnyPropertyType,
+                       &type, &fmt, &n, &left, &v);
+    if (v) XFree(v);
+    return type != None;
+}
+
+/* The client window in a manager's frame: the window with WM_STATE, at most two levels below. */
+static Window client_in(Display *d, Window w, int levels)
+{
+    Window r, p, *k = NULL, found = 0;
+    unsigned n = 0;
+    if (managed(d, w)) return w;
+    if (levels && XQueryTree(d, w, &r, &p, &k, &n))
+        for (unsigned i = 0; i < n && !found; i++) found = client_in(d, k[i], levels - 1);
+    if (k) XFree(k);
+    return found;
+}
+
+static Window client_of(Display *d, Window top)
+{
+    Window c = client_in(d, top, 2);
+    return c ? c : top;
+}
+
+/* The top-level window that holds w. */
+static Window top_of(Display *d, Window w)
+{
+    Window p;
+    while (w && (p = parent_of(d, w)) && p != DefaultRootWindow(d)) w = p;
+    return w ? client_of(d, w) : 0;
+}
+
 /* ---- user32 ---- */
 
 BOOL EnumWindows(EnumProc cb, intptr_t lp)
@@ -58,6 +95,7 @@ BOOL EnumWindows(EnumProc cb, intptr_t lp)
     unsigned n = 0;
     Display *d = begin();
     if (d && !XQueryTree(d, DefaultRootWindow(d), &r, &p, &k, &n)) n = 0;
+    for (unsigned i = 0; i < n; i++) k[i] = client_of(d, k[i]);
     end();
     for (unsigned i = 0; i < n && cb((HWND)k[i], lp); i++) {}
     if (k) XFree(k);
@@ -108,7 +146,7 @@ HWND GetParent(HWND h)
 {
     Display *d = begin();
     Window p = d ? parent_of(d, h) : 0;
-    if (d && p == DefaultRootWindow(d)) p = 0;
+    if (d && (p == DefaultRootWindow(d) || top_of(d, h) == (Window)h)) p = 0;
     end();
     return (HWND)p;
 }
@@ -117,6 +155,11 @@ HWND SetParent(HWND child, HWND parent)
 {
     Display *d = begin();
     Window old = d ? parent_of(d, child) : 0;
+    /* A framed window is withdrawn first, and the manager gives it back to the root. */
+    if (d && parent && old != DefaultRootWindow(d) && top_of(d, child) == (Window)child) {
+        XWithdrawWindow(d, child, DefaultScreen(d));
+        for (int i = 0; i < 100 && (old = parent_of(d, child)) != DefaultRootWindow(d); i++) usleep(10000);
+    }
     if (d) XReparentWindow(d, child, parent ? (Window)parent : DefaultRootWindow(d), 0, 0);
     return end() ? (HWND)old : 0;
 }
@@ -202,7 +245,33 @@ BOOL PostMessageW(HWND h, int msg, intptr_t w, intptr_t l)
 }
 
 BOOL PostMessage(HWND h, int msg, intptr_t w, intptr_t l) { return PostMessageW(h, msg, w, l); }
-intptr_t SendMessage(HWND h, int msg, intptr_t w, intptr_t l) { return 0; }
+
+/* WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) or an edge (10 to 17) starts the window manager's own
+ * move or size from the pointer (_NET_WM_MOVERESIZE), as Windows starts its loop; other messages
+ * do nothing. */
+intptr_t SendMessage(HWND h, int msg, intptr_t w, intptr_t l)
+{
+    static const long edges[] = { 7, 3, 1, 0, 2, 5, 6, 4 };   /* left, right, top, top-left, ... */
+    if (msg != 0xA1 || (w != 2 && (w < 10 || w > 17))) return 0;
+    Display *d = begin();
+    if (d) {
+        Window r, c; int x, y, wx, wy; unsigned mask;
+        XEvent e = { 0 };
+        XQueryPointer(d, DefaultRootWindow(d), &r, &c, &x, &y, &wx, &wy, &mask);
+        e.xclient.type = ClientMessage;
+        e.xclient.window = top_of(d, h);
+        e.xclient.message_type = XInternAtom(d, "_NET_WM_MOVERESIZE", False);
+        e.xclient.format = 32;
+        e.xclient.data.l[0] = x;
+        e.xclient.data.l[1] = y;
+        e.xclient.data.l[2] = w == 2 ? 8 : edges[w - 10];
+        e.xclient.data.l[3] = Button1;
+        e.xclient.data.l[4] = 1;
+        XSendEvent(d, DefaultRootWindow(d), False, SubstructureRedirectMask | SubstructureNotifyMask, &e);
+    }
+    end();
+    return 0;
+}
 
 BOOL ReleaseCapture(void)
 {
@@ -239,9 +308,9 @@ BOOL SetForegroundWindow(HWND h)
 
 HWND GetForegroundWindow(void)
 {
-    Window w = (Window)GetFocus(), p;
+    Window w = (Window)GetFocus();
     Display *d = begin();
-    while (d && w && (p = parent_of(d, w)) && p != DefaultRootWindow(d)) w = p;
+    if (d) w = top_of(d, w);
     end();
     return (HWND)w;
 }
