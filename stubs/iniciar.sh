@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the launcher here: builds it and the stand-ins, starts the server stand-in on 127.0.0.1
 # with the game stand-in as its game data, and runs the launcher under Mono in Xvfb with the url
-# (bk1) and fallback (bm3) options pointing at it. Standard input and output are the page.
+# (bk1) and fallback (bm3) options pointing at it, with a window manager (metacity) and a tray host
+# (trayer) started first in the same Xvfb. Standard input and output are the page.
 set -e
 cd "$(dirname "$0")/.."
 porta=${PORTA:-8790}
@@ -12,5 +13,9 @@ mono stubs/server/bin/Debug/net48/servidor.exe --porta "$porta" --jogo stubs/gam
 servidor=$!
 trap 'kill $servidor 2>/dev/null' EXIT
 sleep 1
-xvfb-run -a -s "-screen 0 1600x1000x24" mono src/bin/Debug/net48/DravoLin.exe \
+xvfb-run -a -s "-screen 0 1600x1000x24" bash -c '
+  metacity >&2 &
+  trayer --edge top --align right --widthtype request --height 24 >&2 &
+  sleep 1
+  exec mono src/bin/Debug/net48/DravoLin.exe "$@"' iniciar \
   "bk1=http://127.0.0.1:$porta/" "bm3=http://127.0.0.1:$porta/dados/" "$@"

@@ -162,6 +162,21 @@ public class JogoTests(Lancador l)
     }
 
     [Fact]
+    public void Ajustar_devolve_a_janela_ao_tamanho_da_resolucao_e_das_barras()
+    {
+        var janela = l.Abrir();
+        try
+        {
+            l.Pedir(StringTable.gG(), new Dictionary<string, object> { ["compacto"] = true });
+            l.NaUi(() => janela.Size = new System.Drawing.Size(900, 700));
+            l.Pedir(StringTable.ek(), new Dictionary<string, object> { [StringTable.Cc()] = StringTable.fF() });
+            Assert.Equal(new System.Drawing.Size(854, 480 + MainForm.TopBarHeightCompact + MainForm.StatusBarHeightCompact), l.NaUi(() => janela.Size));
+            l.Pedir(StringTable.gg());
+        }
+        finally { l.Fechar(janela); }
+    }
+
+    [Fact]
     public void Area_do_jogo_cabe_no_painel_fora_das_reservas_e_preencher_amplia()
     {
         var normal = GameHostPanel.ComputeGameArea(new System.Drawing.Size(1200, 800), 96, false, new System.Drawing.Size(854, 480), 1.0, out double escala, false, 0, 0);
