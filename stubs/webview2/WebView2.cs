@@ -22,7 +22,6 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            Capture = true;
             Capture = false;
         }
 
