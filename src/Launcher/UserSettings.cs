@@ -133,15 +133,17 @@ internal sealed class UserSettings
             // "#3f7cf5" becomes "#3F7CF5".
             if (string.Equals(ReguaEstilo.Cor, RulerStyle.AccentColor, StringComparison.OrdinalIgnoreCase))
                 ReguaEstilo.Cor = RulerStyle.AccentColor;
+            // Moving to layout 5 puts the window size, fill, table and automatic stage back to
+            // their defaults once; later loads keep the saved choices.
+            Resolucao = "854x480";
+            Preencher = false;
+            MostrarMesa = true;
+            PalcoAutomatico = true;
         }
 
         // The migration steps run in order, and Layout ends at 5 or more so later loads skip them.
         // Higher values are kept as they are.
         Layout = Math.Max(Layout, 5);
-        Resolucao = "854x480";
-        Preencher = false;
-        MostrarMesa = true;
-        PalcoAutomatico = true;
         // Tables that ValueTables.HasTable rejects are dropped, duplicates are removed and the
         // rest sorted ascending, so [3,1,3] gives [1,3]. A null list becomes empty.
         Tabelas = (Tabelas ?? new()).Where(ValueTables.HasTable).Distinct().OrderBy(aba => aba).ToList();

@@ -167,10 +167,11 @@ public class JogoTests(Lancador l)
         var janela = l.Abrir();
         try
         {
-            l.Pedir(StringTable.gG(), new Dictionary<string, object> { ["compacto"] = true });
+            l.Pedir(StringTable.gG(), new Dictionary<string, object> { ["compacto"] = true, ["resolucao"] = "1024x576" });
             l.NaUi(() => janela.Size = new System.Drawing.Size(900, 700));
             l.Pedir(StringTable.ek(), new Dictionary<string, object> { [StringTable.Cc()] = StringTable.fF() });
-            Assert.Equal(new System.Drawing.Size(854, 480 + MainForm.TopBarHeightCompact + MainForm.StatusBarHeightCompact), l.NaUi(() => janela.Size));
+            Assert.Equal(new System.Drawing.Size(1024, 576 + MainForm.TopBarHeightCompact + MainForm.StatusBarHeightCompact), l.NaUi(() => janela.Size));
+            Assert.Equal("1024x576", UserSettings.Load().Resolucao);
             l.Pedir(StringTable.gg());
         }
         finally { l.Fechar(janela); }
