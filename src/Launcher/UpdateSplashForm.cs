@@ -58,7 +58,8 @@ internal sealed class UpdateSplashForm : Form
             string caminhoLogo = Path.Combine(AppPaths.PastaUi, bd.bw(), bd.bX());
             if (File.Exists(caminhoLogo))
                 using (FileStream fs = File.OpenRead(caminhoLogo))
-                    _logo = Image.FromStream(fs);
+                using (Image imagem = Image.FromStream(fs))
+                    _logo = new Bitmap(imagem);
         }
         catch { /* logo opcional */ }
     }
