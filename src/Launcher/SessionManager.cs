@@ -644,10 +644,6 @@ internal sealed class SessionManager
         {
         }
 
-        // The key file is deleted before the stale-process check, so the file named on the session
-        // goes even when the exit belongs to an older process.
-        DeleteKeyFile(session);
-
         // A relaunch may already have put a newer process on this session; an exit event from the
         // old one only disposes it and must not reset the window, state or tab.
         if (session.Processo != process)
@@ -656,6 +652,7 @@ internal sealed class SessionManager
             return;
         }
 
+        DeleteKeyFile(session);
         session.Processo = null;
         session.Janela = 0;
         session.Host?.A();
