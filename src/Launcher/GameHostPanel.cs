@@ -90,7 +90,7 @@ internal sealed class GameHostPanel : Panel
             AreaDoJogo = area;
             // No z-order change and no activation; frame-changed applies the child style.
             NativeMethods.SetWindowPos(janela, IntPtr.Zero, area.X, area.Y, area.Width, area.Height,
-                NativeMethods.ShowFlagFour | NativeMethods.ShowFlagSixteen | NativeMethods.ShowFlagThirtyTwo);
+                NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate | NativeMethods.SwpFrameChanged);
         }
         string texto = EscalaDoApp;
         if (texto == escalaAvisada && escala == escalaAtualAvisada) return;
@@ -107,7 +107,7 @@ internal sealed class GameHostPanel : Panel
         NativeMethods.SetWindowStyle(window,
             (NativeMethods.GetWindowStyle(window) | NativeMethods.WsChild) & ~(NativeMethods.WsPopup | NativeMethods.WsCaption));
         RefreshChild(true);
-        NativeMethods.ShowWindow(window, NativeMethods.SwShow);
+        NativeMethods.ShowWindow(window, NativeMethods.SwShowNoActivate);
     }
 
     /// <summary>Esconde uma janela solta da outra classe do jogo para ela não flutuar sobre o launcher.</summary>

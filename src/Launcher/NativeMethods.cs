@@ -50,7 +50,7 @@ internal static class NativeMethods
     public static string GetWindowClassText(IntPtr h) { var sb = new StringBuilder(256); GetClassName(h, sb, sb.Capacity); return sb.ToString(); }
 
     /// <summary>Janelas de um processo.</summary>
-    public static List<IntPtr> FindWindowsByThread(int pid)
+    public static List<IntPtr> FindWindowsByProcess(int pid)
     {
         var acc = new List<IntPtr>();
         // The callback always returns true so that every top-level window is visited. Matching is
@@ -73,16 +73,10 @@ internal static class NativeMethods
     public const long WsExTransparent = 0x00000020L;
     public const long WsExDlgModal = 0x00400000L;
     public const long WsClipSiblings = 0x04000000L;
-    public const long AppInfo = 0x02000000L;
-    public const long SwpNoZOrder = 0x4L;
-    public const long SwpNoOwnerZOrder = 0x200L;
-    public const long SwpFrameChanged = 0x20L;
-    public const long SwpNoSize = 1L;
-    public const long SwpShowWindow = 0x40L;
-    public const long SwpNoMove = 2L;
+    public const long WsClipChildren = 0x02000000L;
     public const int ShowFlagMax = 0x20000;
-    public const uint ShowFlagOne = 1u, ShowFlagTwo = 2u, ShowFlagFour = 4u, ShowFlagSixteen = 16u, ShowFlagThirtyTwo = 32u, ShowFlagSixtyFour = 64u, ShowFlag128 = 128u, ShowFlag512 = 512u, ShowFlag16384 = 16384u;
-    public const int SwHide = 0, SwShow = 4, SwShowNormal = 5, SwRestore = 9;
+    public const uint SwpNoSize = 1u, SwpNoMove = 2u, SwpNoZOrder = 4u, SwpNoActivate = 16u, SwpFrameChanged = 32u, SwpShowWindow = 64u, SwpHideWindow = 128u, SwpNoOwnerZOrder = 512u, SwpAsyncWindowPos = 16384u;
+    public const int SwHide = 0, SwShowNoActivate = 4, SwShow = 5, SwRestore = 9;
     public const int WmSetRedraw = 11, WmNcLButtonDown = 161, WmNcMouseMove = 160, WmNcRButtonDown = 164, WmSysCommand = 274;
     public const int HtCaption = 2, HtClient = 1;
     public const int WmKeyDown = 256, WmKeyUp = 257, WmChar = 258, WmSetFocus = 7, WmKillFocus = 8, WmPaint = 15, WmClose = 16, WmQueryEndSession = 17;

@@ -587,7 +587,7 @@ internal sealed class SessionManager
     private void FindGameWindow(GameSession session)
     {
         int processId = session.Processo!.Id;
-        foreach (nint window in NativeMethods.FindWindowsByThread(processId))
+        foreach (nint window in NativeMethods.FindWindowsByProcess(processId))
         {
             string className = NativeMethods.GetWindowClassText(window);
             // A top-level window of the first class is handed to the host, and the search goes on;
@@ -757,7 +757,7 @@ internal sealed class SessionManager
             // Eight seconds later the process is killed if it is still running.
             if (session.Janela != 0 && NativeMethods.IsWindow(session.Janela))
             {
-                NativeMethods.PostMessage(session.Janela, 16, IntPtr.Zero, IntPtr.Zero);
+                NativeMethods.PostMessage(session.Janela, NativeMethods.WmClose, IntPtr.Zero, IntPtr.Zero);
             }
             else
             {
