@@ -14,11 +14,11 @@ internal static class Evidencia
     private static readonly ConcurrentDictionary<int, nint> Jogos = new();
 
     /// <summary>Records a running game and its window (0 until the window is found).</summary>
-    public static void A(int pid, nint janela) => Jogos[pid] = janela;
+    public static void RegistrarJogo(int pid, nint janela) => Jogos[pid] = janela;
 
-    public static void A(int pid) => Jogos.TryRemove(pid, out _);
+    public static void RemoverJogo(int pid) => Jogos.TryRemove(pid, out _);
 
-    public static ForbiddenProcess? sp()
+    public static ForbiddenProcess? ProcurarSobreposicao()
     {
         int proprio = Process.GetCurrentProcess().Id;
         const long sobreposicao = NativeMethods.WsExLayered | NativeMethods.WsExTransparent;

@@ -100,7 +100,7 @@ internal sealed class GameHostPanel : Panel
     }
 
     /// <summary>Embute a janela do jogo neste painel como filha.</summary>
-    public void A(nint window)
+    public void EmbedWindow(nint window)
     {
         janela = window;
         NativeMethods.SetParent(window, Handle);
@@ -111,7 +111,7 @@ internal sealed class GameHostPanel : Panel
     }
 
     /// <summary>Esconde uma janela solta da outra classe do jogo para ela não flutuar sobre o launcher.</summary>
-    public void a(nint window)
+    public void HideLooseWindow(nint window)
     {
         NativeMethods.ShowWindow(window, NativeMethods.SwHide);
     }
@@ -120,15 +120,15 @@ internal sealed class GameHostPanel : Panel
     /// Called on every window check while the game window lives. A window that lost its parent,
     /// for example after the game recreated its frame, is embedded again.
     /// </summary>
-    public void A(bool force)
+    public void CheckWindow(bool force)
     {
         if (janela == 0) return;
-        if (NativeMethods.GetParent(janela) != Handle) A(janela);
+        if (NativeMethods.GetParent(janela) != Handle) EmbedWindow(janela);
         else RefreshChild(force);
     }
 
     /// <summary>Solta a janela do jogo (ela fechou ou a sessão saiu do jogo).</summary>
-    public void A()
+    public void ReleaseWindow()
     {
         janela = 0;
         AreaDoJogo = Rectangle.Empty;

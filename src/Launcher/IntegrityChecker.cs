@@ -126,11 +126,11 @@ internal static class IntegrityChecker
         }
 
         Evidencia.ForbiddenProcess? evidencia;
-        // When no signature matched, the finding from Evidencia.sp() is used and its Texto becomes
-        // the reported name.
+        // When no signature matched, the finding from Evidencia.ProcurarSobreposicao() is used and
+        // its Texto becomes the reported name.
         if (achado is null)
         {
-            evidencia = Evidencia.sp();
+            evidencia = Evidencia.ProcurarSobreposicao();
             achado = evidencia?.Texto;
         }
         else

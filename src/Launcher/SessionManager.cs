@@ -210,7 +210,7 @@ internal sealed class SessionManager
             process.Start();
             // Confinement runs right after start; if it throws, Processo is still unset and the
             // catch marks the session as failed.
-            Evidencia.A(process.Id, 0);
+            Evidencia.RegistrarJogo(process.Id, 0);
             ProcessJob.ConfineProcess(process);
 
             session.Processo = process;
@@ -438,7 +438,7 @@ internal sealed class SessionManager
         session.Recarregando = true;
         session.Estado = EstadoSessao.Reconectando;
         session.Mensagem = StringTable.DD();
-        session.Host?.A();
+        session.Host?.ReleaseWindow();
         tabHost.Reset();
         RequestClose(session);
     }
@@ -557,7 +557,7 @@ internal sealed class SessionManager
         session.Estado = EstadoSessao.Erro;
         session.Mensagem = message;
         session.AcaoErro = action;
-        session.Host?.A();
+        session.Host?.ReleaseWindow();
         Log.LogWarning(StringTable.DC() + session.Titulo + StringTable.w() + message);
         tabHost.Reset();
     }
@@ -579,7 +579,7 @@ internal sealed class SessionManager
             }
             else
             {
-                session.Host?.A(false);
+                session.Host?.CheckWindow(false);
             }
         }
     }
@@ -594,14 +594,14 @@ internal sealed class SessionManager
             // the window of the second class marks the game as playing and ends it.
             if (className == StringTable.Dh() && NativeMethods.GetParent(window) == IntPtr.Zero)
             {
-                session.Host?.a(window);
+                session.Host?.HideLooseWindow(window);
             }
             else if (className == StringTable.DI())
             {
                 session.Janela = window;
                 session.Rodou = true;
-                Evidencia.A(processId, window);
-                session.Host.A(window);
+                Evidencia.RegistrarJogo(processId, window);
+                session.Host.EmbedWindow(window);
                 session.Estado = EstadoSessao.Jogando;
                 session.Mensagem = null;
                 // Relaunch times older than ten minutes are dropped once a window appears, so the
@@ -638,7 +638,7 @@ internal sealed class SessionManager
 
         try
         {
-            Evidencia.A(process.Id);
+            Evidencia.RemoverJogo(process.Id);
         }
         catch
         {
@@ -655,7 +655,7 @@ internal sealed class SessionManager
         DeleteKeyFile(session);
         session.Processo = null;
         session.Janela = 0;
-        session.Host?.A();
+        session.Host?.ReleaseWindow();
         process.Dispose();
 
         Log.LogInfo($"{StringTable.DC()}{session.Numero}{StringTable.X()}{session.Titulo}{StringTable.Dk()}{exitCode}");
