@@ -1619,7 +1619,7 @@ internal sealed class MainForm : Form, ITabHost
             if (sessoes.Abertas > 0) throw new ApiException(StringTable.GU(), 0, -1);
             string? alerta = await Task.Run(() => IntegrityChecker.ScanProcesses());
             var alterados = await Task.Run(() => IntegrityChecker.LoadChangedFiles());
-            string resultado = await ambiente.A(new Progress<DownloadProgress>(EnviarProgresso), CancellationToken.None);
+            string resultado = await ambiente.AtualizarAsync(new Progress<DownloadProgress>(EnviarProgresso), CancellationToken.None);
             Enviar(StringTable.Gu(), EstadoIntegridade());
             return new { alerta, alterados = alterados.Count, versao = ambiente.Versao, origem = ambiente.Origem, resultado };
         }

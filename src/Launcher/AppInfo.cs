@@ -22,7 +22,7 @@ internal sealed class AppInfo(string? endereco, string? pasta)
 
     public UpdateManifest? Manifesto { get; private set; }
 
-    public async Task<string> A(IProgress<DownloadProgress> progresso, CancellationToken cancelar)
+    public async Task<string> AtualizarAsync(IProgress<DownloadProgress> progresso, CancellationToken cancelar)
     {
         if (endereco == null)
         {
@@ -42,7 +42,7 @@ internal sealed class AppInfo(string? endereco, string? pasta)
             throw new SessionException("Não foi possível ler o manifesto do jogo: " + ex.Message);
         }
         Manifesto = manifesto;
-        if (LerManifestoLocal()?.Versao == manifesto.Versao && A(Pasta, 1).Count == 0) return "atualizado";
+        if (LerManifestoLocal()?.Versao == manifesto.Versao && ArquivosDiferentes(Pasta, 1).Count == 0) return "atualizado";
 
         string pacote = Path.Combine(AppPaths.Local, manifesto.Arquivo + ".tmp");
         Directory.CreateDirectory(AppPaths.Local);
@@ -73,7 +73,7 @@ internal sealed class AppInfo(string? endereco, string? pasta)
     }
 
     /// <summary>Os arquivos do manifesto que faltam na pasta ou cujo SHA-256 difere; vazio quando tudo bate.</summary>
-    public List<string> A(string pastaJogo, int numero)
+    public List<string> ArquivosDiferentes(string pastaJogo, int numero)
     {
         var arquivos = (Manifesto ?? LerManifestoLocal())?.Arquivos ?? new();
         return arquivos.Where(a =>

@@ -237,7 +237,7 @@ internal sealed class SessionManager
         // Zero changed files means the copy matches and is used at once. Otherwise copy 1 is
         // updated through appInfo and higher copies through tabs.Refresh, then checked a second
         // time.
-        List<string> changed = await Task.Run(() => appInfo.A(folder, number));
+        List<string> changed = await Task.Run(() => appInfo.ArquivosDiferentes(folder, number));
 
         if (changed.Count == 0)
         {
@@ -261,11 +261,11 @@ internal sealed class SessionManager
             }
             else
             {
-                await appInfo.A(new Progress<DownloadProgress>(progress => { }), CancellationToken.None);
+                await appInfo.AtualizarAsync(new Progress<DownloadProgress>(progress => { }), CancellationToken.None);
             }
 
             folder = await Task.Run(() => tabs.GetTitle(number));
-            changed = await Task.Run(() => appInfo.A(folder, number));
+            changed = await Task.Run(() => appInfo.ArquivosDiferentes(folder, number));
         }
         catch (Exception ex)
         {

@@ -288,7 +288,7 @@ internal sealed class UpdateSplashForm : Form
         ProgressReporter progressoDownload = new();
         // The download starts before the WebView exists. Reports are kept in lastProgress until
         // onReport is attached, and the latest one is replayed so the bar does not start empty.
-        Task<string> tarefaDados = informacoes.A(progressoDownload, _cancelamento.Token);
+        Task<string> tarefaDados = informacoes.AtualizarAsync(progressoDownload, _cancelamento.Token);
         Task<AccountStore> tarefaContas = Task.Run(AccountStore.Load);
 
         if (!await PrepararRuntimeAsync())
@@ -413,7 +413,7 @@ internal sealed class UpdateSplashForm : Form
                 // The first attempt reuses the fetch started at the top. Each retry starts a new
                 // one.
                 if (!primeiraTentativa)
-                    tarefaDados = informacoes.A(progressoDownload, _cancelamento.Token);
+                    tarefaDados = informacoes.AtualizarAsync(progressoDownload, _cancelamento.Token);
                 primeiraTentativa = false;
                 await AguardarComMinimoAsync(tarefaDados, 200);
                 Log.LogInfo($"{bd.eT()}{informacoes.Versao}{bd.X()}{informacoes.Origem}{bd.et()}{informacoes.Pasta}");

@@ -40,7 +40,7 @@ public class DadosTests(Lancador l)
             Lancador.Mandar("{\"cc1\":\"" + StringTable.Cd() + "\",\"" + StringTable.CE() + "\":\"" + StringTable.cZ() + "\"}");
             Lancador.Esperar(marca, j => (string?)j["mensagem"] == StringTable.bZ() && (double)j["progresso"]! > 46);
             Lancador.Ate(() => principal != null, 40);
-            Assert.Empty(new AppInfo(null, pasta).A(pasta, 1));
+            Assert.Empty(new AppInfo(null, pasta).ArquivosDiferentes(pasta, 1));
             Assert.True(File.Exists(Path.Combine(pasta, StringTable.Dd())));
         }
         finally
@@ -54,15 +54,15 @@ public class DadosTests(Lancador l)
     public void Sem_rede_usa_a_pasta_dada_e_acusa_arquivo_alterado()
     {
         string pasta = Path.Combine(Lancador.Raiz, "jogo-offline");
-        new AppInfo(l.Servidor.Base + "dados/", pasta).A(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
+        new AppInfo(l.Servidor.Base + "dados/", pasta).AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         var opcoes = LaunchOptions.Parse([StringTable.BP(), StringTable.BI() + "=" + pasta]);
         var offline = new AppInfo(opcoes.FlagThree ? null : opcoes.FallbackUrl, opcoes.Folder);
-        offline.A(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
+        offline.AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         Assert.Equal((pasta, "1.3.12"), (offline.Origem, offline.Versao));
-        Assert.Empty(offline.A(pasta, 1));
+        Assert.Empty(offline.ArquivosDiferentes(pasta, 1));
 
         File.AppendAllText(Path.Combine(pasta, StringTable.Dd()), "x");
-        Assert.Equal([StringTable.Dd()], offline.A(pasta, 1));
+        Assert.Equal([StringTable.Dd()], offline.ArquivosDiferentes(pasta, 1));
     }
 
     [Fact]

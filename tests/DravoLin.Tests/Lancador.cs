@@ -71,7 +71,7 @@ public sealed class Lancador : IDisposable
         System.Diagnostics.Process.Start("pkill", "-f dd1.exe").WaitForExit();
         var opcoes = LaunchOptions.Parse([.. Argumentos, .. extras]);
         var info = new AppInfo(opcoes.FlagThree ? null : opcoes.FallbackUrl, opcoes.Folder);
-        info.A(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
+        info.AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         var janela = NaUi(() =>
         {
             var ambiente = CoreWebView2Environment.CreateAsync(null, AppPaths.PastaWebView, null).Result;
