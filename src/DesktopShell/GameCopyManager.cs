@@ -11,27 +11,27 @@ internal sealed class GameCopyManager(Func<string> pastaBase) : ITabLookup
 {
     private static string Prefixo => StringTable.Gv().TrimEnd('*');
 
-    public string GetTitle(int numero)
+    public string PrepareFolder(int numero)
     {
-        string pasta = GetIcon(numero);
+        string pasta = GetFolder(numero);
         if (numero > 1 && !Directory.Exists(pasta)) Copiar(pastaBase(), pasta);
         return pasta;
     }
 
-    public string GetIcon(int numero) => numero <= 1 ? pastaBase() : Path.Combine(AppPaths.PastaCopiasJogo, Prefixo + numero);
+    public string GetFolder(int numero) => numero <= 1 ? pastaBase() : Path.Combine(AppPaths.PastaCopiasJogo, Prefixo + numero);
 
-    public string GetTabKey(int numero) => Prefixo + numero;
+    public string GetFolderName(int numero) => Prefixo + numero;
 
-    public void Refresh(int numero)
+    public void RecreateFolder(int numero)
     {
         if (numero <= 1) return;
-        string pasta = GetIcon(numero);
+        string pasta = GetFolder(numero);
         if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
         Copiar(pastaBase(), pasta);
     }
 
-    /// <summary>A pasta de cópia a que pertence a pasta de um jogo em execução, na forma de GetIcon, ou null.</summary>
-    public static string? ReadLauncherVersion(string? pasta)
+    /// <summary>A pasta de cópia a que pertence a pasta de um jogo em execução, na forma de GetFolder, ou null.</summary>
+    public static string? FindCopyFolder(string? pasta)
     {
         string copias = Path.GetFullPath(AppPaths.PastaCopiasJogo).TrimEnd(Path.DirectorySeparatorChar);
         for (var atual = pasta == null ? null : new DirectoryInfo(pasta); atual?.Parent != null; atual = atual.Parent)

@@ -11,7 +11,7 @@ internal sealed class SessionManager
 
     private readonly ITabHost tabHost;
     private readonly RemoteClient client;
-    private readonly ITabLookup tabs;
+    private readonly ITabLookup copies;
     private readonly LaunchOptions options;
     private readonly AppInfo appInfo;
     private readonly System.Threading.SynchronizationContext syncContext;
@@ -20,11 +20,11 @@ internal sealed class SessionManager
 
     public List<GameSession> Lista => sessions;
 
-    public SessionManager(ITabHost tabHost, RemoteClient client, ITabLookup tabs, LaunchOptions options, AppInfo appInfo)
+    public SessionManager(ITabHost tabHost, RemoteClient client, ITabLookup copies, LaunchOptions options, AppInfo appInfo)
     {
         this.tabHost = tabHost;
         this.client = client;
-        this.tabs = tabs;
+        this.copies = copies;
         this.options = options;
         this.appInfo = appInfo;
         // A synchronization context is created when the constructor runs with none; exit events
@@ -169,7 +169,7 @@ internal sealed class SessionManager
             tabHost.Reset();
 
             int number = session.Numero;
-            string? folder = await Task.Run(() => tabs.GetTitle(number));
+            string? folder = await Task.Run(() => copies.PrepareFolder(number));
             if (!Lista.Contains(session))
             {
                 return;
@@ -235,7 +235,7 @@ internal sealed class SessionManager
     {
         Stopwatch stopwatch = Stopwatch.StartNew();
         // Zero changed files means the copy matches and is used at once. Otherwise copy 1 is
-        // updated through appInfo and higher copies through tabs.Refresh, then checked a second
+        // updated through appInfo and higher copies through copies.RecreateFolder, then checked a second
         // time.
         List<string> changed = await Task.Run(() => appInfo.ArquivosDiferentes(folder, number));
 
@@ -257,14 +257,14 @@ internal sealed class SessionManager
         {
             if (number > 1)
             {
-                await Task.Run(() => tabs.Refresh(number));
+                await Task.Run(() => copies.RecreateFolder(number));
             }
             else
             {
                 await appInfo.AtualizarAsync(new Progress<DownloadProgress>(progress => { }), CancellationToken.None);
             }
 
-            folder = await Task.Run(() => tabs.GetTitle(number));
+            folder = await Task.Run(() => copies.PrepareFolder(number));
             changed = await Task.Run(() => appInfo.ArquivosDiferentes(folder, number));
         }
         catch (Exception ex)
@@ -510,10 +510,10 @@ internal sealed class SessionManager
             try
             {
                 string? file = process.MainModule?.FileName;
-                // Folders of running processes are compared to GetIcon results case-insensitively.
+                // Folders of running processes are compared to GetFolder results case-insensitively.
                 // Processes that deny access to their module are skipped, and each one is disposed
                 // either way.
-                string? folder = file == null ? null : DesktopShell.GameCopyManager.ReadLauncherVersion(Path.GetDirectoryName(file));
+                string? folder = file == null ? null : DesktopShell.GameCopyManager.FindCopyFolder(Path.GetDirectoryName(file));
                 if (folder != null)
                 {
                     running.Add(folder);
@@ -532,7 +532,7 @@ internal sealed class SessionManager
         {
             if (!used.Contains(number))
             {
-                string folder = tabs.GetIcon(number);
+                string folder = copies.GetFolder(number);
                 if (running.Contains(folder))
                 {
                     Log.LogWarning($"{StringTable.DC()}{number}{StringTable.DG()}{folder}{StringTable.Dg()}");

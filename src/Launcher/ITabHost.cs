@@ -1,14 +1,14 @@
 namespace Launcher;
 
 /// <summary>
-/// Members look up a tab by its integer index rather than by its GameSession.
+/// The game copy folders, looked up by a session's copy number.
 /// </summary>
 internal interface ITabLookup
 {
-    string GetTitle(int tabIndex);
-    string GetTabKey(int tabIndex);
-    string GetIcon(int tabIndex);
-    void Refresh(int tabIndex);
+    string PrepareFolder(int copyNumber);
+    string GetFolderName(int copyNumber);
+    string GetFolder(int copyNumber);
+    void RecreateFolder(int copyNumber);
 }
 
 internal interface ITabHost
