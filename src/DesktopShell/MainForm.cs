@@ -829,7 +829,7 @@ internal sealed class MainForm : Form, ITabHost
             try
             {
                 string url = area?.Quest ?? motor.Resolve(StringTable.dW());
-                var texto = await RemoteClient.FetchTextAsync(url, ((bool?)dados[StringTable.gL()]).GetValueOrDefault(true));
+                var texto = await RemoteClient.FetchRandomNameAsync(url, ((bool?)dados[StringTable.gL()]).GetValueOrDefault(true));
                 return new { texto };
             }
             catch (Exception e)
@@ -848,21 +848,21 @@ internal sealed class MainForm : Form, ITabHost
             bool opcao = ((bool?)dados[StringTable.gL()]).GetValueOrDefault(true);
             if (areas.Count == 0) await CarregarAreasAsync(true);
             var area = AreaDaRequisicao(dados, conta) ?? throw new ApiException(StringTable.gk(), 0, -1);
-            string token = await LoadTitleAsync(conta, false) ?? throw new ApiException(StringTable.gO(), 0, -1);
+            string token = await LoadTokenAsync(conta, false) ?? throw new ApiException(StringTable.gO(), 0, -1);
             bool existente = false;
             bool expirado = false;
             try
             {
-                await motor.SubmitRecordAsync(conta.UHash, area.AreaId, token, nome, opcao);
+                await motor.CreateCharacterAsync(conta.UHash, area.AreaId, token, nome, opcao);
             }
             catch (ApiException e) when (e.Status == 401) { expirado = true; }
             catch (ApiException e) when (e.Status == 409) { existente = true; }
             if (expirado)
             {
-                token = await LoadTitleAsync(conta, true) ?? throw new ApiException(StringTable.gO(), 0, -1);
+                token = await LoadTokenAsync(conta, true) ?? throw new ApiException(StringTable.gO(), 0, -1);
                 try
                 {
-                    await motor.SubmitRecordAsync(conta.UHash, area.AreaId, token, nome, opcao);
+                    await motor.CreateCharacterAsync(conta.UHash, area.AreaId, token, nome, opcao);
                 }
                 catch (ApiException e) when (e.Status == 409) { existente = true; }
             }
@@ -1172,8 +1172,8 @@ internal sealed class MainForm : Form, ITabHost
         login = (login ?? StringTable.y()).Trim();
         if (login.Length == 0 || string.IsNullOrEmpty(senha))
             throw new ApiException(StringTable.GO(), 0, -1);
-        var (token, dadosExtras, nome) = await motor.GetAccountAsync(login, senha);
-        var conta = contas.RegisterLogin(login, senha, lembrar, token, dadosExtras, nome);
+        var (token, uhash, nome) = await motor.LoginAsync(login, senha);
+        var conta = contas.RegisterLogin(login, senha, lembrar, token, uhash, nome);
         Config.ContaAtiva = conta.Id;
         Config.Save();
         Log.LogInfo(StringTable.Go() + nome + StringTable.GP() + lembrar + StringTable.x());
@@ -1185,7 +1185,7 @@ internal sealed class MainForm : Form, ITabHost
     }
 
     /// <summary>Devolve um token válido da conta, renovando com a senha lembrada quando preciso.</summary>
-    public async Task<string?> LoadTitleAsync(Account conta, bool forcar)
+    public async Task<string?> LoadTokenAsync(Account conta, bool forcar)
     {
         // A still-valid token is reused unless a renewal is forced. Without a remembered password
         // nothing can be renewed, and it returns null.
@@ -1193,7 +1193,7 @@ internal sealed class MainForm : Form, ITabHost
         if (string.IsNullOrEmpty(conta.Senha)) return null;
         try
         {
-            var (token, _, nome) = await motor.GetAccountAsync(conta.Login, conta.Senha);
+            var (token, _, nome) = await motor.LoginAsync(conta.Login, conta.Senha);
             conta.Token = token;
             conta.Nome = nome;
             // The local expiry is set 11.5 hours ahead.
@@ -1243,7 +1243,7 @@ internal sealed class MainForm : Form, ITabHost
         AtualizarVisibilidade();
     }
 
-    public void Reset()
+    public void RefreshTabs()
     {
         AtualizarVisibilidade();
         Enviar(StringTable.Bi(), EstadoDasAbas());

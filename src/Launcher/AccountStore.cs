@@ -49,7 +49,7 @@ internal sealed class AccountStore
     }
 
     /// <summary>A conta desse login, criada ou atualizada; a senha só fica quando lembrar.</summary>
-    public Account RegisterLogin(string login, string senha, bool lembrar, string token, string dadosExtras, string nome)
+    public Account RegisterLogin(string login, string senha, bool lembrar, string token, string uhash, string nome)
     {
         var conta = Lista.FirstOrDefault(c => string.Equals(c.Login, login, StringComparison.OrdinalIgnoreCase));
         if (conta == null)
@@ -62,9 +62,9 @@ internal sealed class AccountStore
         conta.Lembrar = lembrar;
         conta.Senha = lembrar ? senha : null;
         conta.Token = token;
-        // Same local expiry as a renewal in MainForm.LoadTitleAsync: 11.5 hours ahead.
+        // Same local expiry as a renewal in MainForm.LoadTokenAsync: 11.5 hours ahead.
         conta.TokenExpira = DateTimeOffset.UtcNow.AddHours(11.5).ToUnixTimeSeconds();
-        conta.UHash = dadosExtras;
+        conta.UHash = uhash;
         conta.UltimoAcesso = DateTime.Now;
         Save();
         return conta;

@@ -16,8 +16,8 @@ internal interface ITabHost
     UserSettings Config { get; }
     GameHostPanel CreateTab(GameSession session);
     void CloseTab(GameSession session);
-    void Reset();
-    System.Threading.Tasks.Task<string> LoadTitleAsync(Account account, bool force);
+    void RefreshTabs();
+    System.Threading.Tasks.Task<string> LoadTokenAsync(Account account, bool force);
     /// <summary>
     /// These three are read-only here; the interface gives no setter.
     /// </summary>

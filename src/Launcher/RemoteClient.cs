@@ -17,7 +17,7 @@ internal sealed class RemoteClient(string baseAddress)
 
     public string Resolve(string caminho) => Base + caminho.TrimStart('/');
 
-    public async Task<(string token, string dadosExtras, string nome)> GetAccountAsync(string login, string senha)
+    public async Task<(string token, string uhash, string nome)> LoginAsync(string login, string senha)
     {
         var r = await EnviarAsync(HttpMethod.Post, Resolve("api/login"), new { login, senha });
         return ((string)r!["token"]!, (string)r["uhash"]!, (string)r["nome"]!);
@@ -57,11 +57,11 @@ internal sealed class RemoteClient(string baseAddress)
     }
 
     /// <summary>Um nome aleatório para o gênero.</summary>
-    public static async Task<string?> FetchTextAsync(string endereco, bool menino)
+    public static async Task<string?> FetchRandomNameAsync(string endereco, bool menino)
         => (string?)(await EnviarAsync(HttpMethod.Get, endereco.TrimEnd('/') + "/nome?menino=" + (menino ? "true" : "false"), null))?["nome"];
 
     /// <summary>Cria o personagem: 401 quando o token venceu, 409 quando o nome já existe.</summary>
-    public Task SubmitRecordAsync(string uhash, int area, string token, string nome, bool menino)
+    public Task CreateCharacterAsync(string uhash, int area, string token, string nome, bool menino)
         => EnviarAsync(HttpMethod.Post, Resolve("api/personagem"), new { uhash, area, token, nome, menino });
 
     /// <summary>O token com que o jogo abre; 401 (SessaoVencida) quando o token de entrada venceu.</summary>

@@ -72,7 +72,7 @@ internal sealed class SessionManager
         // launch errors end in SetError on the session.
         session.Host = tabHost.CreateTab(session);
         Lista.Add(session);
-        tabHost.Reset();
+        tabHost.RefreshTabs();
         StartSessionAsync(session, false);
         return session;
     }
@@ -87,7 +87,7 @@ internal sealed class SessionManager
 
         session.Estado = EstadoSessao.Abrindo;
         session.Mensagem = StringTable.Da();
-        tabHost.Reset();
+        tabHost.RefreshTabs();
         StartSessionAsync(session, false);
     }
 
@@ -118,8 +118,8 @@ internal sealed class SessionManager
                 return;
             }
 
-            string? login = await tabHost.LoadTitleAsync(session.Conta, false);
-            if (login == null)
+            string? signInToken = await tabHost.LoadTokenAsync(session.Conta, false);
+            if (signInToken == null)
             {
                 SetError(session, StringTable.fv(), StringTable.fW());
                 return;
@@ -127,12 +127,12 @@ internal sealed class SessionManager
 
             string? token = null;
             bool expired = false;
-            // Only an expired-session error is caught here. The title is then loaded again with
-            // the forced flag and the token is requested once more; a second failure goes to the
-            // outer handlers.
+            // Only an expired-session error is caught here. The sign-in token is then loaded again
+            // with the forced flag and the token is requested once more; a second failure goes to
+            // the outer handlers.
             try
             {
-                token = await client.RequestTokenAsync(session.Conta.UHash, session.Servidor.AreaId, login);
+                token = await client.RequestTokenAsync(session.Conta.UHash, session.Servidor.AreaId, signInToken);
             }
             catch (ApiException ex) when (ex.SessaoVencida)
             {
@@ -141,14 +141,14 @@ internal sealed class SessionManager
 
             if (expired)
             {
-                login = await tabHost.LoadTitleAsync(session.Conta, true);
-                if (login == null)
+                signInToken = await tabHost.LoadTokenAsync(session.Conta, true);
+                if (signInToken == null)
                 {
                     SetError(session, StringTable.fv(), StringTable.fW());
                     return;
                 }
 
-                token = await client.RequestTokenAsync(session.Conta.UHash, session.Servidor.AreaId, login);
+                token = await client.RequestTokenAsync(session.Conta.UHash, session.Servidor.AreaId, signInToken);
             }
 
             // Each await may outlast the session, since it can be closed and removed meanwhile;
@@ -166,7 +166,7 @@ internal sealed class SessionManager
             }
 
             session.Mensagem = isRelaunch ? StringTable.DL() : StringTable.fw();
-            tabHost.Reset();
+            tabHost.RefreshTabs();
 
             int number = session.Numero;
             string? folder = await Task.Run(() => copies.PrepareFolder(number));
@@ -218,7 +218,7 @@ internal sealed class SessionManager
             session.Estado = EstadoSessao.Carregando;
             session.Mensagem = isRelaunch ? StringTable.DL() : StringTable.fX();
             Log.LogInfo($"{StringTable.DC()}{session.Numero}{StringTable.X()}{session.Titulo}{StringTable.fx()}{process.Id}{(isRelaunch ? StringTable.fY() : StringTable.y())}");
-            tabHost.Reset();
+            tabHost.RefreshTabs();
         }
         catch (ApiException ex)
         {
@@ -251,7 +251,7 @@ internal sealed class SessionManager
 
         Log.LogWarning($"{StringTable.DC()}{number}{StringTable.fS()}{string.Join(StringTable.Z(), changed.Take(5))}{StringTable.EN()}");
         session.Mensagem = StringTable.fs();
-        tabHost.Reset();
+        tabHost.RefreshTabs();
 
         try
         {
@@ -439,7 +439,7 @@ internal sealed class SessionManager
         session.Estado = EstadoSessao.Reconectando;
         session.Mensagem = StringTable.DD();
         session.Host?.ReleaseWindow();
-        tabHost.Reset();
+        tabHost.RefreshTabs();
         RequestClose(session);
     }
 
@@ -559,7 +559,7 @@ internal sealed class SessionManager
         session.AcaoErro = action;
         session.Host?.ReleaseWindow();
         Log.LogWarning(StringTable.DC() + session.Titulo + StringTable.w() + message);
-        tabHost.Reset();
+        tabHost.RefreshTabs();
     }
 
     private void CheckWindows()
@@ -609,7 +609,7 @@ internal sealed class SessionManager
                 // entries.
                 session.Reconexoes.RemoveAll(time => (DateTime.Now - time).TotalMinutes > 10);
                 Log.LogInfo(StringTable.DC() + session.Numero + StringTable.X() + session.Titulo + StringTable.Di() + (DateTime.Now - session.Inicio).TotalSeconds.ToString(StringTable.bz()) + StringTable.DJ());
-                tabHost.Reset();
+                tabHost.RefreshTabs();
                 return;
             }
         }
@@ -669,7 +669,7 @@ internal sealed class SessionManager
         // stays in error and is not removed or relaunched.
         if (session.Estado == EstadoSessao.Erro)
         {
-            tabHost.Reset();
+            tabHost.RefreshTabs();
             return;
         }
 
@@ -681,7 +681,7 @@ internal sealed class SessionManager
             session.FechandoPeloLauncher = false;
             session.Estado = EstadoSessao.Reconectando;
             session.Mensagem = StringTable.DL();
-            tabHost.Reset();
+            tabHost.RefreshTabs();
             StartSessionAsync(session, true);
             return;
         }
@@ -701,7 +701,7 @@ internal sealed class SessionManager
 
             session.Estado = EstadoSessao.Reconectando;
             session.Mensagem = StringTable.DL();
-            tabHost.Reset();
+            tabHost.RefreshTabs();
             StartSessionAsync(session, true);
             return;
         }
@@ -830,7 +830,7 @@ internal sealed class SessionManager
         DeleteKeyFile(session);
         Lista.Remove(session);
         tabHost.CloseTab(session);
-        tabHost.Reset();
+        tabHost.RefreshTabs();
     }
 
     public static void ForceForeground(GameSession? session)
