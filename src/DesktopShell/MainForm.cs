@@ -569,7 +569,7 @@ internal sealed class MainForm : Form, ITabHost
     {
         janelaInicialMostrada = true;
         Enviar(StringTable.Fe(), true);
-        if (opcoes.FlagOne || Config.IniciarMinimizado)
+        if (opcoes.StartMinimized || Config.IniciarMinimizado)
         {
             if (Config.FecharParaBandeja)
             {

@@ -58,11 +58,11 @@ internal sealed class LaunchOptions
     public string Url = DefaultUrl;
     public string FallbackUrl = DefaultUrlWithSuffix;
     public string Folder;
-    public bool FlagOne;
+    public bool StartMinimized;
     public int Port;
-    public bool FlagTwo;
-    public bool FlagThree;
-    public int Level = 1;
+    public bool TokenInArguments;
+    public bool Offline;
+    public int FirstCopyNumber = 1;
     public Size WindowSize = Size.Empty;
 
     public static readonly string DefaultUrl = StringTable.Br();
@@ -130,13 +130,13 @@ internal sealed class LaunchOptions
             options.Folder = Path.GetFullPath(folder);
 
         // Switches only need to be present; any value given with them is not read.
-        options.FlagOne = values.ContainsKey(StringTable.BO());
-        options.FlagTwo = values.ContainsKey(StringTable.Bo());
-        options.FlagThree = values.ContainsKey(StringTable.BP());
+        options.StartMinimized = values.ContainsKey(StringTable.BO());
+        options.TokenInArguments = values.ContainsKey(StringTable.Bo());
+        options.Offline = values.ContainsKey(StringTable.BP());
 
         // Values outside 1 to 9 or non-numeric keep the default of 1.
-        if (values.TryGetValue(StringTable.Bp(), out var levelText) && int.TryParse(levelText, out var level) && level >= 1 && level <= 9)
-            options.Level = level;
+        if (values.TryGetValue(StringTable.Bp(), out var numberText) && int.TryParse(numberText, out var number) && number >= 1 && number <= SessionManager.MaxSessions)
+            options.FirstCopyNumber = number;
 
         if (values.TryGetValue(StringTable.BQ(), out var sizeText))
         {

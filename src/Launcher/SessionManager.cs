@@ -286,10 +286,10 @@ internal sealed class SessionManager
     private IEnumerable<string> BuildLaunchArguments(GameSession session, string? token)
     {
         UserSettings settings = tabHost.Config;
-        // The newer argument layout is used only when FlagTwo is off and the version parses as
-        // 1.3.12 or higher. For example 1.3.11 or an unparsable version gets the old layout, which
-        // passes the base address and hash as separate arguments.
-        bool newFormat = !options.FlagTwo && Version.TryParse(appInfo.Versao, out Version? version) && version >= new Version(1, 3, 12);
+        // The newer argument layout is used only when TokenInArguments is off and the version
+        // parses as 1.3.12 or higher. For example 1.3.11 or an unparsable version gets the old
+        // layout, which passes the base address and hash as separate arguments.
+        bool newFormat = !options.TokenInArguments && Version.TryParse(appInfo.Versao, out Version? version) && version >= new Version(1, 3, 12);
 
         if (!newFormat)
         {
@@ -297,7 +297,7 @@ internal sealed class SessionManager
             yield return StringTable.fM() + session.Conta.UHash;
         }
 
-        if (options.FlagTwo)
+        if (options.TokenInArguments)
         {
             yield return StringTable.fm() + token;
         }
@@ -501,8 +501,8 @@ internal sealed class SessionManager
     private int FindFreeNumber(GameSession session)
     {
         // Numbers held by other sessions are skipped, and so are copy folders whose game is
-        // already running outside this launcher. The search starts at options.Level and ends at
-        // MaxSessions, then throws.
+        // already running outside this launcher. The search starts at options.FirstCopyNumber and
+        // ends at MaxSessions, then throws.
         HashSet<int> used = sessions.Where(s => s != session && s.Numero > 0).Select(s => s.Numero).ToHashSet();
         HashSet<string> running = new(StringComparer.OrdinalIgnoreCase);
         foreach (Process process in Process.GetProcessesByName(StringTable.Df()))
@@ -528,7 +528,7 @@ internal sealed class SessionManager
             }
         }
 
-        for (int number = options.Level; number <= MaxSessions; number++)
+        for (int number = options.FirstCopyNumber; number <= MaxSessions; number++)
         {
             if (!used.Contains(number))
             {

@@ -278,12 +278,12 @@ internal sealed class UpdateSplashForm : Form
             IntegrityChecker.LoadChangedFiles();
         });
 
-        // Automatic update runs only when FlagThree is unset, the setting is on and
+        // Automatic update runs only when Offline is unset, the setting is on and
         // atualizador.Instalado is true.
-        bool atualizacaoAutomatica = !_p.FlagThree && configuracao.AtualizacaoAutomatica && atualizador.Instalado;
+        bool atualizacaoAutomatica = !_p.Offline && configuracao.AtualizacaoAutomatica && atualizador.Instalado;
         Task<bool> tarefaAtualizacao = atualizacaoAutomatica ? VerificarJogoAsync(atualizador) : Task.FromResult(false);
 
-        string? endereco = _p.FlagThree ? null : _p.FallbackUrl;
+        string? endereco = _p.Offline ? null : _p.FallbackUrl;
         AppInfo informacoes = new(endereco, _p.Folder);
         ProgressReporter progressoDownload = new();
         // The download starts before the WebView exists. Reports are kept in lastProgress until

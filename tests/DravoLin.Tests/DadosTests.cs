@@ -56,7 +56,7 @@ public class DadosTests(Lancador l)
         string pasta = Path.Combine(Lancador.Raiz, "jogo-offline");
         new AppInfo(l.Servidor.Base + "dados/", pasta).AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         var opcoes = LaunchOptions.Parse([StringTable.BP(), StringTable.BI() + "=" + pasta]);
-        var offline = new AppInfo(opcoes.FlagThree ? null : opcoes.FallbackUrl, opcoes.Folder);
+        var offline = new AppInfo(opcoes.Offline ? null : opcoes.FallbackUrl, opcoes.Folder);
         offline.AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         Assert.Equal((pasta, "1.3.12"), (offline.Origem, offline.Versao));
         Assert.Empty(offline.ArquivosDiferentes(pasta, 1));

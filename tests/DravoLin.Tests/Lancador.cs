@@ -70,7 +70,7 @@ public sealed class Lancador : IDisposable
         // A game left by an earlier test would make the next start from its folder a helper run.
         System.Diagnostics.Process.Start("pkill", "-f dd1.exe").WaitForExit();
         var opcoes = LaunchOptions.Parse([.. Argumentos, .. extras]);
-        var info = new AppInfo(opcoes.FlagThree ? null : opcoes.FallbackUrl, opcoes.Folder);
+        var info = new AppInfo(opcoes.Offline ? null : opcoes.FallbackUrl, opcoes.Folder);
         info.AtualizarAsync(new Progress<DownloadProgress>(), CancellationToken.None).Wait();
         var janela = NaUi(() =>
         {

@@ -10,19 +10,19 @@ namespace DravoLin.Tests;
 public class TextosTests(Lancador l)
 {
     [Fact]
-    public void Opcoes_leem_endereco_chaves_sem_caixa_e_nivel_fora_da_faixa()
+    public void Opcoes_leem_endereco_chaves_sem_caixa_e_primeira_copia_fora_da_faixa()
     {
         var url = LaunchOptions.Parse(["bk1=http://127.0.0.1:1/"]);
         Assert.Equal("http://127.0.0.1:1/", url.Url);
 
         var um = LaunchOptions.Parse(["--BO3"]);
         var dois = LaunchOptions.Parse(["/bo1"]);
-        Assert.True(um.FlagOne && !um.FlagTwo);
-        Assert.True(dois.FlagTwo && !dois.FlagOne);
+        Assert.True(um.StartMinimized && !um.TokenInArguments);
+        Assert.True(dois.TokenInArguments && !dois.StartMinimized);
 
-        Assert.Equal(1, LaunchOptions.Parse(["bp1=0"]).Level);
-        Assert.Equal(1, LaunchOptions.Parse(["bp1=12"]).Level);
-        Assert.Equal(4, LaunchOptions.Parse(["bp1=4"]).Level);
+        Assert.Equal(1, LaunchOptions.Parse(["bp1=0"]).FirstCopyNumber);
+        Assert.Equal(1, LaunchOptions.Parse(["bp1=12"]).FirstCopyNumber);
+        Assert.Equal(4, LaunchOptions.Parse(["bp1=4"]).FirstCopyNumber);
     }
 
     [Fact]
