@@ -189,7 +189,7 @@ internal sealed class MainForm : Form, ITabHost
     /// This converts 96-DPI points to physical pixels on the window's monitor. For example, 760 at
     /// 144 DPI becomes 1140.
     /// </summary>
-    int P(double pontosLogicos) => (int)Math.Round(pontosLogicos * Escala);
+    int Pixels(double pontosLogicos) => (int)Math.Round(pontosLogicos * Escala);
 
     /// <summary>Altura da barra superior em pontos de 96 DPI.</summary>
     int TopoLogico => !Config.Compacto ? TopBarHeight : TopBarHeightCompact;
@@ -217,10 +217,10 @@ internal sealed class MainForm : Form, ITabHost
     Size TamanhoDoCorpo()
     {
         var (larguraCorpo, alturaCorpo) = Config.GetResolutionSize();
-        // The game body is DPI-scaled through P, while the bar heights are added already in
-        // physical pixels, so they are not scaled twice.
-        return new Size(P(larguraCorpo + 2 * ReservaLados),
-            P(alturaCorpo + ReservaBaixo) + TopoPx + StatusPx);
+        // The game body is DPI-scaled through Pixels, while the bar heights are added already
+        // in physical pixels, so they are not scaled twice.
+        return new Size(Pixels(larguraCorpo + 2 * ReservaLados),
+            Pixels(alturaCorpo + ReservaBaixo) + TopoPx + StatusPx);
     }
 
     void AplicarReservas(GameHostPanel host)
@@ -306,7 +306,7 @@ internal sealed class MainForm : Form, ITabHost
 
     void MontarJanela()
     {
-        MinimumSize = new Size(P(760), P(480));
+        MinimumSize = new Size(Pixels(760), Pixels(480));
         if (AplicarPerfilAutomaticoSeNecessario(Config)) Config.Save();
         // Palco automático usa o monitor atual; modo janela restaura a geometria salva pelo usuário.
         var janela = Config.ModoPalco && Config.PalcoAutomatico ? null : Config.Janela;
@@ -414,7 +414,7 @@ internal sealed class MainForm : Form, ITabHost
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
-        MinimumSize = new Size(P(760), P(480));
+        MinimumSize = new Size(Pixels(760), Pixels(480));
         ReposicionarPalco();
         // This is queued so the profile check sees the bounds Windows applies after the DPI
         // change.
@@ -1016,14 +1016,13 @@ internal sealed class MainForm : Form, ITabHost
 
     object EstadoDasAbas()
     {
-        string ativa = abaAtiva;
         var abas = sessoes?.Lista.Select(s => new {
             id = s.SessionId, contaId = s.Conta.Id, titulo = s.Titulo, conta = s.Conta.Nome,
             estado = s.Estado.ToString().ToLowerInvariant(), msg = s.Mensagem, rodou = s.Rodou,
             acaoErro = s.AcaoErro, numero = s.Numero, servidor = s.Servidor?.Nome
         }).ToList();
         double? escala = sessoes?.FindById(abaAtiva)?.Host?.EscalaAtual;
-        return new { abaAtiva = ativa, abas, escala = escala.GetValueOrDefault(1d) };
+        return new { abaAtiva, abas, escala = escala.GetValueOrDefault(1d) };
     }
 
     async Task AtualizarInicioAsync()
@@ -1354,7 +1353,7 @@ internal sealed class MainForm : Form, ITabHost
         };
         // The layout is serialized to compare with the last one sent, so the page receives it only
         // when something changed.
-        string json = JsonSerializer.Serialize<object>(layout, (JsonSerializerOptions?)null);
+        string json = JsonSerializer.Serialize(layout);
         if (json != ultimoLayoutEnviado && paginaPronta)
         {
             ultimoLayoutEnviado = json;

@@ -28,9 +28,9 @@ internal static class IntegrityChecker
         (StringTable.cv(), [], [StringTable.cW(), StringTable.cw(), StringTable.cX(), StringTable.cx(), StringTable.cY()], [StringTable.cx(), StringTable.cY()]),
     ];
 
-    private static readonly object bloqueioCaminho = new();
+    private static readonly object bloqueioCache = new();
 
-    private static readonly Dictionary<string, string?> cacheCaminho = new();
+    private static readonly Dictionary<string, string?> cachePrograma = new();
 
     public static string? ProgramaProibido { get; private set; }
 
@@ -84,24 +84,24 @@ internal static class IntegrityChecker
                 catch { id = processo.Id + StringTable.Cq() + nome; }
                 processosAbertos[id] = true;
 
-                string? caminho;
-                lock (bloqueioCaminho)
+                string? programa;
+                lock (bloqueioCache)
                 {
-                    if (!cacheCaminho.TryGetValue(id, out caminho))
+                    if (!cachePrograma.TryGetValue(id, out programa))
                     {
                         // Runs once per live process, and a null result is cached too, so version
                         // info is read only once for each process.
-                        caminho = CaminhoDoPrograma(processo, nome);
-                        cacheCaminho[id] = caminho;
+                        programa = ProgramaDoProcesso(processo, nome);
+                        cachePrograma[id] = programa;
                     }
                 }
 
                 // Only the first match is kept and logged, but the loop still visits every process
                 // so the open-process set is complete for the cache cleanup.
-                if (caminho is not null && achado is null)
+                if (programa is not null && achado is null)
                 {
-                    achado = caminho;
-                    Log.LogWarning($"{StringTable.CR()}{caminho}{StringTable.Cr()}{processo.ProcessName}{StringTable.CS()}{processo.Id}{StringTable.x()}");
+                    achado = programa;
+                    Log.LogWarning($"{StringTable.CR()}{programa}{StringTable.Cr()}{processo.ProcessName}{StringTable.CS()}{processo.Id}{StringTable.x()}");
                 }
             }
             catch
@@ -114,14 +114,14 @@ internal static class IntegrityChecker
         }
 
         // Processos que fecharam saem do cache -- senão o cache cresce sem fim e um PID reaproveitado
-        // pegaria o caminho do processo antigo.
-        lock (bloqueioCaminho)
+        // pegaria o programa do processo antigo.
+        lock (bloqueioCache)
         {
             // ToList takes a snapshot of the keys, because removing from the dictionary while
             // enumerating it would throw.
-            foreach (string chave in cacheCaminho.Keys.Where(chave => !processosAbertos.ContainsKey(chave)).ToList())
+            foreach (string chave in cachePrograma.Keys.Where(chave => !processosAbertos.ContainsKey(chave)).ToList())
             {
-                cacheCaminho.Remove(chave);
+                cachePrograma.Remove(chave);
             }
         }
 
@@ -150,7 +150,7 @@ internal static class IntegrityChecker
         return achado;
     }
 
-    private static string? CaminhoDoPrograma(Process processo, string nomeEmMinusculas)
+    private static string? ProgramaDoProcesso(Process processo, string nomeEmMinusculas)
     {
         // Signatures are checked in table order, so when several match, the earliest entry gives
         // the name.

@@ -15,9 +15,9 @@ internal static class Log
     private static readonly Regex Mascara = new(@"(?i)(token"":\""|Authorization"":\s*"")[^"",;]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>Remove tokens dos logs (nunca registrar segredo em claro).</summary>
-    public static string ReplaceMatches(string? p) => p == null
+    public static string ReplaceMatches(string? texto) => texto == null
         ? string.Empty
-        : Mascara.Replace(p, m => m.Groups[1].Value + "***");
+        : Mascara.Replace(texto, m => m.Groups[1].Value + "***");
 
     public static void LogInfo(string msg) => Escrever("[INFO ]", msg);
 

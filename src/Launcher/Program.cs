@@ -66,39 +66,39 @@ internal static class Program
     /// <summary>ApplicationContext que mantém o app vivo enquanto a janela principal estiver aberta.</summary>
     private sealed class MainFormContext : ApplicationContext
     {
-        private readonly UpdateSplashForm app;
-        private DesktopShell.MainForm? seguro;
+        private readonly UpdateSplashForm splash;
+        private DesktopShell.MainForm? principal;
 
         public MainFormContext(LaunchOptions opt)
         {
-            app = new UpdateSplashForm(opt);
-            app.Concluida += Inicializacao;
+            splash = new UpdateSplashForm(opt);
+            splash.Concluida += Inicializacao;
             // Closing the launcher window ends the app only if no DesktopShell form has taken
             // over.
-            app.FormClosed += (_, _) => { if (seguro == null) ExitThread(); };
-            MainForm = app;
-            app.Show();
+            splash.FormClosed += (_, _) => { if (principal == null) ExitThread(); };
+            MainForm = splash;
+            splash.Show();
         }
 
         public void RefocusWindow()
         {
-            if (seguro != null && !seguro.IsDisposed)
+            if (principal != null && !principal.IsDisposed)
             {
                 // This is called from the background thread, so the work is marshalled to the
                 // form's UI thread.
-                seguro.BeginInvoke(new Action(seguro.ShowAndActivate));
+                principal.BeginInvoke(new Action(principal.ShowAndActivate));
                 return;
             }
 
-            if (!app.IsDisposed)
-                app.BeginInvoke(new Action(app.RestoreAndActivate));
+            if (!splash.IsDisposed)
+                splash.BeginInvoke(new Action(splash.RestoreAndActivate));
         }
 
         protected override void OnMainFormClosed(object? sender, EventArgs e)
         {
             // Closing the launcher window must not end the message loop while the shell window is
             // still open.
-            if (sender == app && seguro != null && !seguro.IsDisposed)
+            if (sender == splash && principal != null && !principal.IsDisposed)
                 return;
 
             base.OnMainFormClosed(sender, e);
@@ -106,7 +106,7 @@ internal static class Program
 
         private void Inicializacao(DesktopShell.MainForm janela)
         {
-            seguro = janela;
+            principal = janela;
             // Making the shell window the MainForm means that closing it is what ends the
             // application.
             MainForm = janela;

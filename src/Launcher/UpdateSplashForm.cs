@@ -10,7 +10,7 @@ namespace Launcher;
 
 internal sealed class UpdateSplashForm : Form
 {
-    private readonly LaunchOptions _p;
+    private readonly LaunchOptions _opcoes;
     private readonly WebView2 _web;
     /// <summary>
     /// Continuations run asynchronously so that awaiting code never runs inside the
@@ -27,9 +27,9 @@ internal sealed class UpdateSplashForm : Form
 
     public event Action<MainForm>? Concluida;
 
-    public UpdateSplashForm(LaunchOptions p)
+    public UpdateSplashForm(LaunchOptions opcoes)
     {
-        _p = p;
+        _opcoes = opcoes;
         Text = bd.bW();
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
@@ -111,10 +111,10 @@ internal sealed class UpdateSplashForm : Form
     {
         base.OnLoad(e);
         // Bounds estáveis em pixels.
-        double exp = DeviceDpi / 96.0;
+        double escala = DeviceDpi / 96.0;
         // Centres on the monitor under the cursor. At 144 DPI the scale is 1.5, giving 690×450 px.
         Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea;
-        Size tam = new((int)Math.Round(460 * exp), (int)Math.Round(300 * exp));
+        Size tam = new((int)Math.Round(460 * escala), (int)Math.Round(300 * escala));
         Bounds = new Rectangle(
             area.Left + (area.Width - tam.Width) / 2,
             area.Top + (area.Height - tam.Height) / 2,
@@ -164,10 +164,10 @@ internal sealed class UpdateSplashForm : Form
                 Language = bd.BF(),
             };
             string argumentos = bd.ea();
-            if (_p.Port > 0)
+            if (_opcoes.Port > 0)
             {
-                argumentos += $"{bd.eB()}{_p.Port}{bd.eb()}";
-                Log.LogWarning($"{bd.eC()}{_p.Port}{bd.ec()}");
+                argumentos += $"{bd.eB()}{_opcoes.Port}{bd.eb()}";
+                Log.LogWarning($"{bd.eC()}{_opcoes.Port}{bd.ec()}");
             }
             opcoes.AdditionalBrowserArguments = argumentos;
             _ambiente = await CoreWebView2Environment.CreateAsync(
@@ -190,7 +190,7 @@ internal sealed class UpdateSplashForm : Form
 
         CoreWebView2 core = _web.CoreWebView2;
         // Dev tools are on only when a port is given.
-        core.Settings.AreDevToolsEnabled = _p.Port > 0;
+        core.Settings.AreDevToolsEnabled = _opcoes.Port > 0;
         core.Settings.AreDefaultContextMenusEnabled = false;
         core.Settings.IsZoomControlEnabled = false;
         core.Settings.IsStatusBarEnabled = false;
@@ -212,9 +212,8 @@ internal sealed class UpdateSplashForm : Form
                 args.Cancel = true;
         };
         core.WebMessageReceived += JsBridge;
-        string versaoTela = AppPaths.VersaoTexto;
         core.Navigate(
-            bd.ee() + Uri.EscapeDataString(versaoTela));
+            bd.ee() + Uri.EscapeDataString(AppPaths.VersaoTexto));
         return true;
     }
 
@@ -267,7 +266,7 @@ internal sealed class UpdateSplashForm : Form
     {
         Stopwatch relogio = Stopwatch.StartNew();
         UserSettings configuracao = UserSettings.Load();
-        UpdateService atualizador = new(_p.FallbackUrl);
+        UpdateService atualizador = new(_opcoes.FallbackUrl);
         string? erroIntegridade = null;
 
         // Both checks run on the thread pool alongside WebView startup. erroIntegridade is read
@@ -280,11 +279,11 @@ internal sealed class UpdateSplashForm : Form
 
         // Automatic update runs only when Offline is unset, the setting is on and
         // atualizador.Instalado is true.
-        bool atualizacaoAutomatica = !_p.Offline && configuracao.AtualizacaoAutomatica && atualizador.Instalado;
-        Task<bool> tarefaAtualizacao = atualizacaoAutomatica ? VerificarJogoAsync(atualizador) : Task.FromResult(false);
+        bool atualizacaoAutomatica = !_opcoes.Offline && configuracao.AtualizacaoAutomatica && atualizador.Instalado;
+        Task<bool> tarefaAtualizacao = atualizacaoAutomatica ? VerificarAtualizacaoAsync(atualizador) : Task.FromResult(false);
 
-        string? endereco = _p.Offline ? null : _p.FallbackUrl;
-        AppInfo informacoes = new(endereco, _p.Folder);
+        string? endereco = _opcoes.Offline ? null : _opcoes.FallbackUrl;
+        AppInfo informacoes = new(endereco, _opcoes.Folder);
         ProgressReporter progressoDownload = new();
         // The download starts before the WebView exists. Reports are kept in lastProgress until
         // onReport is attached, and the latest one is replayed so the bar does not start empty.
@@ -304,7 +303,7 @@ internal sealed class UpdateSplashForm : Form
             AccountStore contas = await tarefaContas;
             // The main window is built early so its WebView initialises while the checks run. If
             // this fails, the window is built again after the data loads.
-            principal = new MainForm(_p, _ambiente!, configuracao, contas, atualizador, informacoes);
+            principal = new MainForm(_opcoes, _ambiente!, configuracao, contas, atualizador, informacoes);
             principal.CreateControl();
             // Reading Handle forces the window handle to exist without showing the form.
             _ = principal.Handle;
@@ -449,7 +448,7 @@ internal sealed class UpdateSplashForm : Form
         Status(bd.ev(), 92);
         if (principal == null)
         {
-            principal = new MainForm(_p, _ambiente!, configuracao, contasCarregadas, atualizador, informacoes);
+            principal = new MainForm(_opcoes, _ambiente!, configuracao, contasCarregadas, atualizador, informacoes);
             principal.CreateControl();
             _ = principal.Handle;
             prontaWebView = principal.InitializeWebViewAsync();
@@ -514,11 +513,11 @@ internal sealed class UpdateSplashForm : Form
         catch { /* mensagens desconhecidas são ignoradas */ }
     }
 
-    private async Task<bool> VerificarJogoAsync(UpdateService cliente)
+    private async Task<bool> VerificarAtualizacaoAsync(UpdateService atualizador)
     {
         try
         {
-            Task<bool> primeira = cliente.TryPrepareUpdateAsync();
+            Task<bool> primeira = atualizador.TryPrepareUpdateAsync();
             // After 12 s, or when the form closes, the delay wins and this returns false. WhenAny
             // does not throw for a cancelled delay.
             Task conclusao = await Task.WhenAny(primeira, Task.Delay(12000, _cancelamento.Token));
